@@ -149,7 +149,8 @@ namespace GexLevels
         [System.ComponentModel.Browsable(false)] public string PanelState { get; set; } = "";   // tab/collapsed/hidden + drag offset
 
         // ---------------- data service ----------------
-        private const string ApiBase = "https://levels-service.example";
+        // GEXLEVELS_API_BASE, read on every use, points the indicator at another service.
+        private static string ApiBase => Environment.GetEnvironmentVariable("GEXLEVELS_API_BASE") ?? "https://levels-service.example";
         private static readonly HttpClient Http = new HttpClient(
             new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
 

@@ -16,7 +16,7 @@ namespace GexLevels.Panel {
         public static int Alpha(int percent) {
             // Example: 50 percent gives 127.5, which Math.Round rounds to even as 128; 100 gives
             // 255.
-            return (int)Math.Round(Clamp(percent, 0, 100) * 2.55);
+            return (int)Math.Round(Clamp(percent, 0, 100) * 2.55m);
         }
 
         // Zero activates the panel's natural width; positive values are user clamped.
