@@ -38,8 +38,7 @@ namespace ATAS.Indicators
 
     public sealed class RedrawArg
     {
-        public RedrawArg(Rectangle region) { Region = region; }
-        public Rectangle Region { get; }
+        public RedrawArg(Rectangle region) { }
     }
 
     // Maps the visible price range linearly onto the pane: the high at the top, the low at the bottom.

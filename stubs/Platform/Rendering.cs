@@ -22,14 +22,10 @@ namespace OFT.Rendering.Tools
     {
         public RenderFont(string name, float size, FontStyle style = FontStyle.Regular)
         {
-            Name = name;
             Size = size;
-            Style = style;
         }
 
-        public string Name { get; }
         public float Size { get; }
-        public FontStyle Style { get; }
     }
 
     public sealed class RenderPen
@@ -37,12 +33,10 @@ namespace OFT.Rendering.Tools
         public RenderPen(Color color, float width, DashStyle style = DashStyle.Solid)
         {
             Color = color;
-            Width = width;
             DashStyle = style;
         }
 
         public Color Color { get; }
-        public float Width { get; }
         public DashStyle DashStyle { get; }
     }
 }

@@ -42,6 +42,17 @@ namespace GexLevels.Tests
             catch (TargetInvocationException e) { throw e.InnerException!; }
         }
 
+        // Parses the payload and renders, after a click on the tab when one is named.
+        public static RenderContext Show(GexLevelsIndicator ind, string json, string tab = null)
+        {
+            var host = Host(ind);
+            Parse(ind, json);
+            var ctx = host.Render();
+            if (tab == null) return ctx;
+            ind.Click(ctx, tab);
+            return host.Render();
+        }
+
         public static bool Has(this RenderContext ctx, string text) => ctx.Texts.Any(t => t.Text == text);
 
         public static bool HasRow(this RenderContext ctx, string label, string price)

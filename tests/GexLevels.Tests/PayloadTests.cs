@@ -16,16 +16,6 @@ namespace GexLevels.Tests
                        "battle_zone": {"low": 19940, "high": 19960}}}
             """;
 
-        private static OFT.Rendering.Context.RenderContext Show(GexLevelsIndicator ind, string json, string tab = null)
-        {
-            var host = Chart.Host(ind);
-            Chart.Parse(ind, json);
-            var ctx = host.Render();
-            if (tab == null) return ctx;
-            ind.Click(ctx, tab);
-            return host.Render();
-        }
-
         [Fact]
         public void PayloadBecomesLevelsZonesContextAndStrikes()
         {
@@ -62,7 +52,7 @@ namespace GexLevels.Tests
         public void ProviderLevelRules()
         {
             var ind = new GexLevelsIndicator { UseModelGammaFlip = true, ShowOi = true, ShowZeroGamma = true };
-            var ctx = Show(ind, """
+            var ctx = Chart.Show(ind, """
                 {"display_levels": {"spot": 20000, "gamma_flip": 19900, "call_oi_wall": 21100, "put_oi_wall": 19500,
                    "zero_gamma": {"price": 19910, "confidence": "high", "band": {"lower": 19890, "upper": 19930}},
                    "ndx_levels": {"call_wall": 20300, "gamma_flip": {"strike": 20250}}},
@@ -79,14 +69,14 @@ namespace GexLevels.Tests
             Assert.True(ctx.HasRow("GF-NDX", "20,250.00"));
 
             // Without the model value the provider field draws under its own name.
-            ctx = Show(new GexLevelsIndicator { UseModelGammaFlip = true }, """{"display_levels": {"gamma_flip": 19900}}""");
+            ctx = Chart.Show(new GexLevelsIndicator { UseModelGammaFlip = true }, """{"display_levels": {"gamma_flip": 19900}}""");
             Assert.True(ctx.HasRow("GF", "19,900.00"));
         }
 
         [Fact]
         public void ExtendersAndVolatilityZones()
         {
-            var ctx = Show(new GexLevelsIndicator { ExtendersPerSide = 3 }, """
+            var ctx = Chart.Show(new GexLevelsIndicator { ExtendersPerSide = 3 }, """
                 {"display_levels": {"spot": 20000, "call_wall": 20100, "put_wall": 19800,
                    "gex_profile": [{"strike": 19500, "gex": -300}, {"strike": 19600, "gex": -5}, {"strike": 19700, "gex": -400},
                                    {"strike": 19750, "gex": -900}, {"strike": 19800, "gex": -1000}, {"strike": 20100, "gex": 800},
@@ -110,12 +100,12 @@ namespace GexLevels.Tests
         {
             // An active provider block wins; an inactive one falls back to VT and GF within 0.35% of spot.
             const string Levels = "\"display_levels\": {\"spot\": 20000, \"vol_trigger\": 19950, \"gamma_flip\": 20010}";
-            var ctx = Show(new GexLevelsIndicator(), "{" + Levels + ", \"unstable_corridor\": {\"active\": true, \"low\": 19900, \"high\": 19990}}", "Context");
+            var ctx = Chart.Show(new GexLevelsIndicator(), "{" + Levels + ", \"unstable_corridor\": {\"active\": true, \"low\": 19900, \"high\": 19990}}", "Context");
             Assert.True(ctx.Has("UNSTABLE CORRIDOR"));
             Assert.True(ctx.Has("19,900.00 - 19,990.00"));
-            ctx = Show(new GexLevelsIndicator(), "{" + Levels + ", \"unstable_corridor\": {\"active\": false, \"low\": 19900, \"high\": 19990}}", "Context");
+            ctx = Chart.Show(new GexLevelsIndicator(), "{" + Levels + ", \"unstable_corridor\": {\"active\": false, \"low\": 19900, \"high\": 19990}}", "Context");
             Assert.True(ctx.Has("19,950.00 - 20,010.00"));
-            ctx = Show(new GexLevelsIndicator(), """{"display_levels": {"spot": 20000, "vol_trigger": 19920, "gamma_flip": 20010}}""");
+            ctx = Chart.Show(new GexLevelsIndicator(), """{"display_levels": {"spot": 20000, "vol_trigger": 19920, "gamma_flip": 20010}}""");
             Assert.DoesNotContain(ctx.Texts, t => t.Text.StartsWith("UNSTABLE"));   // 90 points apart: over 70
         }
 
@@ -123,7 +113,7 @@ namespace GexLevels.Tests
         public void HeatmapBandsNeedThreePointsAndMinimumStrength()
         {
             var ind = new GexLevelsIndicator { ShowGexHeatmap = true, HeatmapMinStrengthPercent = 30 };
-            var ctx = Show(ind, """
+            var ctx = Chart.Show(ind, """
                 {"display_levels": {"gex_topo": {"rows": [{"strike": 19900, "cells": [100, -300]}, {"strike": 20000, "cells": [50]},
                                                           {"strike": 20100, "cells": [400]}]}}}
                 """);
@@ -135,7 +125,7 @@ namespace GexLevels.Tests
             Assert.Equal(ind.ChartInfo.GetYByPrice(19850m, false), neg.Rect.Bottom);
             Assert.Equal((int)Math.Round(0.2 * Math.Sqrt(0.5) * 255), neg.Color.A);
 
-            ctx = Show(new GexLevelsIndicator { ShowGexHeatmap = true }, """
+            ctx = Chart.Show(new GexLevelsIndicator { ShowGexHeatmap = true }, """
                 {"display_levels": {"gex_topo": {"rows": [{"strike": 19900, "cells": [1]}, {"strike": 20000, "cells": [2]}]}}}
                 """);
             Assert.DoesNotContain(ctx.Fills, f => f.Rect.Width == 1200);
@@ -145,7 +135,7 @@ namespace GexLevels.Tests
         public void ContextRowsOrderFlowAndForecast()
         {
             var ind = new GexLevelsIndicator { ShowOrderFlow = true, ShowSessionDelta = false };
-            var ctx = Show(ind, """
+            var ctx = Chart.Show(ind, """
                 {"display_levels": {"spot": 20000, "call_wall": 20100, "gamma_flip": 20050, "regime": "Negative Gamma", "total_gex": -2500000,
                    "order_flow": {"trades": {"count": 42, "strike": 20000},
                                   "flow": {"net_premium": -1200, "notable": [{"strike": 20100, "right": "P", "side": "sell", "size": 1500, "price": 12.5}]},
@@ -165,7 +155,7 @@ namespace GexLevels.Tests
             Assert.True(ctx.Has("Charm sell -$2.5M into close  · Pressure 19950-20050"));
             Assert.Contains(ctx.Texts, t => t.Text == "CW · P(touch) 38%  20,100.00");
 
-            ctx = Show(new GexLevelsIndicator { ShowForecast = false, ShowSessionDelta = false }, """
+            ctx = Chart.Show(new GexLevelsIndicator { ShowForecast = false, ShowSessionDelta = false }, """
                 {"display_levels": {"spot": 20000, "regime": "Neutral", "order_flow": {"trades": {"count": 42}}},
                  "extended_levels": {"hedge_flow": {"available": true, "charm": {"hedge_usd": 1, "direction": "buy"}}}}
                 """, "Context");
