@@ -285,9 +285,16 @@ namespace GexLevels
                 DateTime.SpecifyKind(barTimeUtc, DateTimeKind.Utc), EasternTz);
 
         // True when the bar steps over the threshold time of day, also across a date change.
-        private static bool Crossed(TimeSpan threshold, DateTime prevEt, DateTime curEt) =>
-            curEt.TimeOfDay >= threshold &&
-            (prevEt.TimeOfDay < threshold || prevEt.Date < curEt.Date);
+        // Times count on the trading day that opens at 18:00 ET, so a weekend or holiday gap
+        // (Friday 16:00 to Sunday 18:00) crosses the Globex open but not the idle days' RTH times.
+        private static bool Crossed(TimeSpan threshold, DateTime prevEt, DateTime curEt)
+        {
+            var shift = TimeSpan.FromDays(1) - GlobexOpenT;   // 18:00 ET becomes midnight
+            threshold = TimeSpan.FromTicks((threshold + shift).Ticks % TimeSpan.TicksPerDay);
+            prevEt += shift; curEt += shift;
+            return curEt.TimeOfDay >= threshold &&
+                (prevEt.TimeOfDay < threshold || prevEt.Date < curEt.Date);
+        }
 
         // Commits every closed bar once into the carrier, then publishes the live bar on top.
         private void UpdateSessionSeries(int bar)
@@ -1368,6 +1375,7 @@ namespace GexLevels
                 _spot = Get("SPOT") ?? 0m; _context = new List<(string, string, Color)>();
                 _emSigma = null; _srcRatio = null; _srcSymbol = "";
                 _sweeps = new List<Sweep>();   // manual blocks carry no sweep data
+                _profile = new(); _ivLow = _ivHigh = null; _ivLabel = "";
             }
             SetStatus($"GEX Levels: {list.Count} levels (manual block).");
         }

@@ -66,6 +66,24 @@ namespace GexLevels.Tests
         }
 
         [Fact]
+        public void WeekendGapOpensOnlyTheGlobexSession()
+        {
+            var ind = new GexLevelsIndicator { ShowOpeningRange = true };
+            var host = Chart.Host(ind, 90m, 120m);
+            host.AddCandles(Chart.Candle("2026-12-11T13:30:00Z", 100, 101, 99, 100),    // Friday 08:30
+                            Chart.Candle("2026-12-11T14:30:00Z", 101, 104, 100, 103),   // 09:30
+                            Chart.Candle("2026-12-11T15:30:00Z", 103, 108, 102, 107),   // 10:30
+                            Chart.Candle("2026-12-11T21:00:00Z", 106, 107, 105, 106),   // 16:00
+                            Chart.Candle("2026-12-13T23:00:00Z", 110, 112, 109, 111),   // Sunday 18:00
+                            Chart.Candle("2026-12-13T23:30:00Z", 111, 113, 110, 112));  // live bar
+            var ctx = host.Render();
+            Assert.True(ctx.HasRow("RTH-O", "101.00"));
+            Assert.True(ctx.HasRow("OR-H", "104.00"));
+            Assert.True(ctx.HasRow("OR-L", "100.00"));
+            Assert.True(ctx.HasRow("OVN-H", "113.00"));
+        }
+
+        [Fact]
         public void ExtremeInventoryReadsExtreme()
         {
             var ind = new GexLevelsIndicator();
