@@ -343,14 +343,14 @@ namespace GexLevels
 
             // ------- session families (overnight -> vwap -> PD/RTH -> ORB) -------
             var sessLv = new List<Level>();
-            void Ak(string label, decimal? p, Color col, bool dotted = false)
+            void Add(string label, decimal? p, Color col, bool dotted = false)
             { if (p is > 0m) sessLv.Add(new Level { Label = label, Price = p.Value, Color = col, Dotted = dotted }); }
 
             if (ShowOvernight)
             {
-                Ak("OVN-H", s.Ovn.HasData ? s.Ovn.High : null, ColOvn);
-                Ak("OVN-L", s.Ovn.HasData ? s.Ovn.Low : null, ColOvn);
-                Ak("PRC", s.PriorRthClose, ColOvn);
+                Add("OVN-H", s.Ovn.HasData ? s.Ovn.High : null, ColOvn);
+                Add("OVN-L", s.Ovn.HasData ? s.Ovn.Low : null, ColOvn);
+                Add("PRC", s.PriorRthClose, ColOvn);
             }
             if (ShowSessionVwap && s.VwapArmed && s.VwapSumV > 0m)
             {
@@ -361,29 +361,29 @@ namespace GexLevels
                 // Rounding can make the variance slightly negative when every print is at one
                 // price; it is clamped so Sqrt never sees a negative value.
                 var sd = var > 0m ? (decimal)Math.Sqrt((double)var) : 0m;
-                Ak("VWAP", vwap, ColVwap);
-                Ak("VWAP+1", vwap + sd, ColVwap, true);
-                Ak("VWAP-1", vwap - sd, ColVwap, true);
+                Add("VWAP", vwap, ColVwap);
+                Add("VWAP+1", vwap + sd, ColVwap, true);
+                Add("VWAP-1", vwap - sd, ColVwap, true);
                 if (ShowVwap2Sigma)
                 {
-                    Ak("VWAP+2", vwap + 2m * sd, ColVwap, true);
-                    Ak("VWAP-2", vwap - 2m * sd, ColVwap, true);
+                    Add("VWAP+2", vwap + 2m * sd, ColVwap, true);
+                    Add("VWAP-2", vwap - 2m * sd, ColVwap, true);
                 }
                 if (ShowVwap3Sigma)
                 {
-                    Ak("VWAP+3", vwap + 3m * sd, ColVwap, true);
-                    Ak("VWAP-3", vwap - 3m * sd, ColVwap, true);
+                    Add("VWAP+3", vwap + 3m * sd, ColVwap, true);
+                    Add("VWAP-3", vwap - 3m * sd, ColVwap, true);
                 }
             }
             if (ShowPdhPdl)
             {
-                Ak("PDH", s.Pdh, ColPd); Ak("PDL", s.Pdl, ColPd);
-                Ak("RTH-O", s.RthOpen, ColPd, true);
+                Add("PDH", s.Pdh, ColPd); Add("PDL", s.Pdl, ColPd);
+                Add("RTH-O", s.RthOpen, ColPd, true);
             }
             if (ShowOpeningRange)
             {
-                Ak("OR-H", s.OpenRange.HasData ? s.OpenRange.High : null, ColPd, true);
-                Ak("OR-L", s.OpenRange.HasData ? s.OpenRange.Low : null, ColPd, true);
+                Add("OR-H", s.OpenRange.HasData ? s.OpenRange.High : null, ColPd, true);
+                Add("OR-L", s.OpenRange.HasData ? s.OpenRange.Low : null, ColPd, true);
             }
 
             // Overnight inventory row for the Context tab.
@@ -1885,7 +1885,7 @@ namespace GexLevels
             return w + 6;
         }
 
-        private void DrawPanelV2(RenderContext ctx, Rectangle region, Font font, Font bold, Font mono,
+        private void DrawPanel(RenderContext ctx, Rectangle region, Font font, Font bold, Font mono,
             List<Level> levels, List<Level> sessionLevels, List<Zone> zones, List<(string, string, Color)> ctxRows,
             List<(decimal strike, decimal gex)> profile, decimal spot, string status)
         {
@@ -2223,7 +2223,7 @@ namespace GexLevels
             {
                 var boldF = new Font("Segoe UI", LabelFontSize, FontStyle.Bold);
                 var mono = new Font("Consolas", LabelFontSize);
-                DrawPanelV2(context, region, font, boldF, mono, levels, sessionLevels, zones,
+                DrawPanel(context, region, font, boldF, mono, levels, sessionLevels, zones,
                             ctxAll, profile, spot, status);
             }
             else lock (_hitLock) _hits = new List<HitRect>();
