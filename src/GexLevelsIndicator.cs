@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Globalization;
@@ -16,8 +15,6 @@ using OFT.Rendering;
 using OFT.Rendering.Context;
 using OFT.Rendering.Tools;
 using OFT.Rendering.Control;
-using IContainer = ATAS.Indicators.IContainer;
-using Point = System.Drawing.Point;
 using Color = System.Drawing.Color;
 using Pen = OFT.Rendering.Tools.RenderPen;
 using Font = OFT.Rendering.Tools.RenderFont;
@@ -146,7 +143,7 @@ namespace GexLevels
         [Display(Name = "Session delta rows (what changed since you loaded)", Description = "Two Context rows comparing the current structure against the first snapshot loaded for this symbol today: regime flips, gamma-flip and wall moves, spot drift. The baseline re-arms on a new ET day or a symbol change.", GroupName = "Panel", Order = 450)]
         public bool ShowSessionDelta { get; set; } = true;
 
-        [System.ComponentModel.Browsable(false)] public string PanelState { get; set; } = "";   // tab/collapsed/hidden + drag offset
+        [Browsable(false)] public string PanelState { get; set; } = "";   // tab/collapsed/hidden + drag offset
 
         // ---------------- data service ----------------
         // GEXLEVELS_API_BASE, read on every use, points the indicator at another service.
@@ -497,7 +494,7 @@ namespace GexLevels
                 // check, so an upstream outage is never reported as a license problem.
                 if (m.Contains("503") || m.Contains("unavailable")) friendly = "data feed down upstream — retrying automatically, your license is fine";
                 else if (m.StartsWith("session") || m.Contains("401") || m.Contains("403")) friendly = "license/session issue: " + m;
-                else if (ex is System.Net.Http.HttpRequestException || ex is System.Threading.Tasks.TaskCanceledException) friendly = "network error — retrying automatically";
+                else if (ex is HttpRequestException || ex is TaskCanceledException) friendly = "network error — retrying automatically";
                 else friendly = m.Length > 0 ? m : ex.GetType().Name;
                 SetStatus("GEX Levels: reconnecting (" + friendly + ") — last map kept.");
             }
@@ -565,7 +562,7 @@ namespace GexLevels
 
         private async Task MintSession()
         {
-            var device = "atas-" + System.Environment.MachineName;
+            var device = "atas-" + Environment.MachineName;
             var payload = JsonSerializer.Serialize(new { license_key = LicenseKey.Trim(), device_fingerprint = device, client = "extension", app = "atas-4.6.4" });
             using var resp = await Http.PostAsync(ApiBase + "/session/create",
                 new StringContent(payload, System.Text.Encoding.UTF8, "application/json"));
@@ -1416,7 +1413,7 @@ namespace GexLevels
             }
         }
 
-        private void AddGreekBands(List<Zone> zones, System.Text.Json.JsonElement dl, System.Text.Json.JsonElement root, string greek, Color pos, Color neg)
+        private void AddGreekBands(List<Zone> zones, JsonElement dl, JsonElement root, string greek, Color pos, Color neg)
         {
             JsonElement sg = default; bool has = false;
             if (dl.TryGetProperty("strike_greeks", out var sg1) && sg1.ValueKind == JsonValueKind.Object) { sg = sg1; has = true; }
@@ -2043,7 +2040,7 @@ namespace GexLevels
             lock (_hitLock) _hits = hits;
         }
 
-        protected override void OnRender(OFT.Rendering.Context.RenderContext context, DrawingLayouts layout)
+        protected override void OnRender(RenderContext context, DrawingLayouts layout)
         {
             List<Level> levels; List<Zone> zones; string status; List<(string, string, Color)> ctxRows;
             List<(decimal strike, decimal gex)> profile;
@@ -2150,7 +2147,7 @@ namespace GexLevels
                     }
                     if (ShowOverlayLabels && sw.Premium is > 0m)
                     {
-                        var label = "\u0024" + Math.Round(sw.Premium.Value / 1000m).ToString("0", CultureInfo.InvariantCulture)
+                        var label = "$" + Math.Round(sw.Premium.Value / 1000m).ToString("0", CultureInfo.InvariantCulture)
                                     + "K" + (sw.Right.Length > 0 ? " " + sw.Right : "");
                         var sz = context.MeasureString(label, font);
                         int minGap = sz.Height + 2;
