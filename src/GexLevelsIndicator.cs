@@ -1592,7 +1592,7 @@ namespace GexLevels
             for (int i = snapshot.Count - 1; i >= 0; i--)
             {
                 var h = snapshot[i];
-                if (h.R.Contains(x, y)) { hit = snapshot[i]; return true; }
+                if (h.R.Contains(x, y)) { hit = h; return true; }
             }
             return false;
         }
@@ -1989,10 +1989,9 @@ namespace GexLevels
                 xr -= DrawChip(ctx, font, "Lines", xr, hy, pillH, !_panelLinesOff, "lines", "", hits);
                 xr -= DrawChip(ctx, font, "Simple", xr, hy, pillH, _panelSimple, "simple", "", hits);
             }
-            var tsz = ctx.MeasureString(title, bold);
             var titleTxt = Ellipsize(ctx, title, bold, Math.Max(10, xr - panelX - pad - 6));
             if (titleTxt.Length > 0)
-                ctx.DrawString(titleTxt, bold, ColAccent, panelX + pad, hy + (pillH - tsz.Height) / 2);
+                ctx.DrawString(titleTxt, bold, ColAccent, panelX + pad, hy + (pillH - titleSz.Height) / 2);
             // title row doubles as the panel drag handle (the chips, added later, win)
             hits.Insert(0, new HitRect { R = new Rectangle(panelX, panelY,
                 Math.Max(40, xr - panelX), pad + headerH), Action = "drag", Arg = "" });
@@ -2079,9 +2078,8 @@ namespace GexLevels
                     var band = new Pen(Color.FromArgb(120, ColMuted), 1f, DashStyle.Dot);
                     context.DrawLine(band, region.Left, yU, region.Right, yU);
                     context.DrawLine(band, region.Left, yL, region.Right, yL);
-                    var tag = ivLabel;
-                    var tsz = context.MeasureString(tag, font);
-                    context.DrawString(tag, font, Color.FromArgb(190, ColMuted), region.Right - tsz.Width - 8, yU - tsz.Height - 1);
+                    var tsz = context.MeasureString(ivLabel, font);
+                    context.DrawString(ivLabel, font, Color.FromArgb(190, ColMuted), region.Right - tsz.Width - 8, yU - tsz.Height - 1);
                 }
             }
 
