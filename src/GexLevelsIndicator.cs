@@ -1500,7 +1500,7 @@ namespace GexLevels
                     {
                         case "tab":
                             if (int.TryParse(pr[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var tv))
-                                _panelTab = Math.Max(0, Math.Min(3, tv));
+                                _panelTab = Math.Max(0, Math.Min((int)GexPanelTab.Fear, tv));
                             break;
                         case "col": _panelCollapsed = pr[1] == "1"; break;
                         case "hid": _panelHidden = pr[1] == "1"; break;
